@@ -164,7 +164,7 @@ namespace POSPrintingQueue
                         //but we want to ensure as little slip particulars appear in the logs as possible
                         if (!IsPrinterAvailable(_Printer))
 	                    {
-                            updatePrintQueue(_DocketData.SlipQueueID, "Printer: " + _Printer + " not available", _DocketData, _Printer);
+                            updatePrintQueue(_DocketData.SlipQueueID, "Printer: " + _Printer + " not available", null, _Printer);
                             // Skips printing; the failure has already been reported for this queue
                             // entry.
                             continue;

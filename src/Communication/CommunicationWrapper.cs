@@ -213,7 +213,7 @@ namespace POSPrintingQueue.Communication
         #region Helper Methods
         private Parameter CreateParameter<T>( T paramObject )
         {
-            return new Parameter()
+            return new Parameter( "application/json", null, ParameterType.RequestBody )
             {
                 Name = "application/json",
                 Type = ParameterType.RequestBody,

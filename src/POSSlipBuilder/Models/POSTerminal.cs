@@ -1,0 +1,7 @@
+namespace POSSlipBuilder.Models
+{
+    public class POSTerminal
+    {
+        public string Printer { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace POSSlipBuilder.Models
+{
+    public enum SlipType
+    {
+        Receipt,
+        Report
+    }
+}
