@@ -33,6 +33,17 @@ namespace POSPrintingQueue.Tests
         }
 
         /// <summary>
+        /// Waits up to ten seconds for what the program or CUPS finishes after the call returns.
+        /// </summary>
+        private static void WaitFor( Func<bool> pDone )
+        {
+            for( int _Try = 0; _Try < 100 && !pDone(); _Try++ )
+            {
+                Thread.Sleep( 100 );
+            }
+        }
+
+        /// <summary>
         /// One poll; outcomes are posted without waiting, so they are awaited here for a bounded time.
         /// </summary>
         private static List<UpdateQueueModel> Poll( PrintingData pJobs, int pOutcomes )
@@ -43,10 +54,7 @@ namespace POSPrintingQueue.Tests
             try
             {
                 new QueueManager( "http://127.0.0.1:" + _Port.ToString(), 1 ).PrintSlips().Wait();
-                for( int _Try = 0; _Try < 100 && _Service.Updates.Count < pOutcomes; _Try++ )
-                {
-                    Thread.Sleep( 100 );
-                }
+                WaitFor( () => _Service.Updates.Count >= pOutcomes );
                 return _Service.Updates.OrderBy( pUpdate => pUpdate.QueueID ).ToList();
             }
             finally
@@ -71,7 +79,8 @@ namespace POSPrintingQueue.Tests
         public void FailedCallsThrowTheirDetails()
         {
             int _Port = FreePort();
-            Exception _Refused = Assert.Throws<Exception>( () => new CommunicationWrapper( "http://127.0.0.1:" + _Port.ToString() + "/", 1 ).Post<PrintingData>( "GetPOSPrintingData", new List<string>() ) );
+            string _Url = "http://127.0.0.1:" + _Port.ToString() + "/";
+            Exception _Refused = Assert.Throws<Exception>( () => new CommunicationWrapper( _Url, 1 ).Post<PrintingData>( "GetPOSPrintingData", new List<string>() ) );
             CommunicationWrapper.LordaliaExceptionDetails _Details = JsonConvert.DeserializeObject<CommunicationWrapper.LordaliaExceptionDetails>( _Refused.Message );
             Assert.That( _Details.Code, Is.EqualTo( 400 ) );
             Assert.That( _Details.Exception.Message, Does.Contain( "refused" ) );
@@ -80,7 +89,7 @@ namespace POSPrintingQueue.Tests
             _Service.Start();
             try
             {
-                Exception _NotFound = Assert.Throws<Exception>( () => new CommunicationWrapper( "http://127.0.0.1:" + _Port.ToString() + "/", 1 ).Post<PrintingData>( "NoSuchCall", new List<string>() ) );
+                Exception _NotFound = Assert.Throws<Exception>( () => new CommunicationWrapper( _Url, 1 ).Post<PrintingData>( "NoSuchCall", new List<string>() ) );
                 _Details = JsonConvert.DeserializeObject<CommunicationWrapper.LordaliaExceptionDetails>( _NotFound.Message );
                 Assert.That( _Details.Code, Is.EqualTo( 404 ) );
                 Assert.That( _Details.Type, Is.EqualTo( "NotFound" ) );
@@ -145,10 +154,7 @@ namespace POSPrintingQueue.Tests
             Assert.That( _Updates[1].Printed, Is.False );
             Assert.That( _Updates[1].FailureReason, Is.Not.Empty );
             // CUPS hands the job to the drawer's backend after the call returns.
-            for( int _Try = 0; _Try < 100 && ( !File.Exists( _DrawerFile ) || new FileInfo( _DrawerFile ).Length < _Before + 5 ); _Try++ )
-            {
-                Thread.Sleep( 100 );
-            }
+            WaitFor( () => File.Exists( _DrawerFile ) && new FileInfo( _DrawerFile ).Length >= _Before + 5 );
             Assert.That( File.ReadAllBytes( _DrawerFile ).Skip( (int)_Before ), Is.EqualTo( new byte[] { 27, 112, 0, 25, 250 } ) );
         }
     }
