@@ -20,7 +20,7 @@ namespace POSPrintingQueue
     public class QueueManager
     {
         #region Fields
-        private string mConnectionString = string.Empty;
+        private string mAPIUrl = string.Empty;
         private int mVenueID = -1;
         #endregion
 
@@ -28,7 +28,7 @@ namespace POSPrintingQueue
         public QueueManager(string pAPIUrl, int pActiveVenueID)
         {
             mVenueID = pActiveVenueID;
-            mConnectionString = pAPIUrl;
+            mAPIUrl = pAPIUrl;
         }
         #endregion
 
@@ -39,11 +39,11 @@ namespace POSPrintingQueue
         /// </summary>
         private Communication.CommunicationWrapper GetCommunicationWrapper()
         {
-            if( string.IsNullOrEmpty( mConnectionString ) )
+            if( string.IsNullOrEmpty( mAPIUrl ) )
             {
                 throw new ArgumentException( "Connection string not set" );
             }
-            return new Communication.CommunicationWrapper( mConnectionString + "/POSApp/Slips/", mVenueID );
+            return new Communication.CommunicationWrapper( mAPIUrl + "/POSApp/Slips/", mVenueID );
         }
         /// <summary>
         /// Runs a whole poll on a thread-pool thread; DoAllSlips logs its own failures, so the
@@ -169,8 +169,7 @@ namespace POSPrintingQueue
                             // entry.
                             continue;
 	                    }
-                        var _PD = _DocketSlip.GetPrintDocument( _DocketData );
-                        _Result = new FormattedPrinting().Print( _PD );
+                        _Result = new FormattedPrinting().Print( _DocketSlip.GetPrintDocument( _DocketData ) );
                         if( string.IsNullOrEmpty( _Result ) )
                         {
                             // Docket data goes back with a success so the service receives what
@@ -276,7 +275,7 @@ namespace POSPrintingQueue
                 {
                     pReason += " - Printer Name =" + pPrinterName;
                 }
-                UpdateQueueModel _Q = new UpdateQueueModel()
+                UpdateQueueModel _Update = new UpdateQueueModel()
                 {
                     QueueID = pQueueID,
                     Printed = string.IsNullOrEmpty( pReason ),
@@ -285,7 +284,7 @@ namespace POSPrintingQueue
                 };
                 // Fire-and-forget: a rejected or failed update is not seen here, and the job may
                 // stay queued on the service.
-                GetCommunicationWrapper().PostAsync( "UpdatePrinterQueue?pVenueID=" + mVenueID.ToString(), _Q );
+                GetCommunicationWrapper().PostAsync( "UpdatePrinterQueue?pVenueID=" + mVenueID.ToString(), _Update );
             }
             catch( Exception ex )
             {
