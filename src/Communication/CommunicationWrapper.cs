@@ -40,10 +40,10 @@ namespace POSPrintingQueue.Communication
             {
                 foreach( var _Name in pCommonHeaders.Keys )
                 {
-                    var _Variable = string.Empty;
-                    if( pCommonHeaders.TryGetValue( _Name, out _Variable ) )
+                    var _Value = string.Empty;
+                    if( pCommonHeaders.TryGetValue( _Name, out _Value ) )
                     {
-                        _request.AddHeader( _Name, _Variable );
+                        _request.AddHeader( _Name, _Value );
                     }
                 }
             }
@@ -158,10 +158,9 @@ namespace POSPrintingQueue.Communication
         private void Delete<T>( object toDelete )
         {
             _request.Method = Method.DELETE;
-            Parameter _PM = CreateParameter( toDelete );
             // Body parameters are added, never removed, so repeated calls on one instance add
             // another body each time.
-            _request.AddParameter( _PM );
+            _request.AddParameter( CreateParameter( toDelete ) );
             IRestResponse _response = _client.Execute( _request );
             // Status 0 means no HTTP reply arrived, such as a connection failure.
             if( Convert.ToInt32( _response.StatusCode ) == 0 )
@@ -181,8 +180,7 @@ namespace POSPrintingQueue.Communication
         private T PostInternal<T>( object toPost )
         {
             _request.Method = Method.POST;
-            Parameter _PM = CreateParameter( toPost );
-            _request.AddParameter( _PM );
+            _request.AddParameter( CreateParameter( toPost ) );
             IRestResponse _response = _client.Execute( _request );
             ValidateResponseStatus( _response );
             return JsonConvert.DeserializeObject<T>( _response.Content );
@@ -191,8 +189,7 @@ namespace POSPrintingQueue.Communication
         private T PostInternal<T>( List<object> toPost )
         {
             _request.Method = Method.POST;
-            Parameter _PM = CreateParameter( toPost );
-            _request.AddParameter( _PM );
+            _request.AddParameter( CreateParameter( toPost ) );
             IRestResponse _response = _client.Execute( _request );
             ValidateResponseStatus( _response );
             return JsonConvert.DeserializeObject<T>( _response.Content );
@@ -203,8 +200,7 @@ namespace POSPrintingQueue.Communication
         private void Put<T>( object toPut )
         {
             _request.Method = Method.PUT;
-            Parameter _PM = CreateParameter( toPut );
-            _request.AddParameter( _PM );
+            _request.AddParameter( CreateParameter( toPut ) );
             IRestResponse _response = _client.Execute( _request );
             ValidateResponseStatus( _response );
         }
@@ -236,8 +232,7 @@ namespace POSPrintingQueue.Communication
         private void PostAsyncInternal( object toPost )
         {
             _request.Method = Method.POST;
-            Parameter _PM = CreateParameter( toPost );
-            _request.AddParameter( _PM );
+            _request.AddParameter( CreateParameter( toPost ) );
             _client.ExecuteAsync( _request, response =>
             {
                 
@@ -248,8 +243,7 @@ namespace POSPrintingQueue.Communication
         {
             _request.Method = Method.POST;
             _request.Timeout = 100000;
-            Parameter _PM = CreateParameter( toPost );
-            _request.AddParameter( _PM );
+            _request.AddParameter( CreateParameter( toPost ) );
             _client.ExecuteAsync( _request, response =>
             {
             } );
@@ -267,25 +261,25 @@ namespace POSPrintingQueue.Communication
             {
                 return;
             }
-            LordaliaExceptionDetails _SED = new LordaliaExceptionDetails();
+            LordaliaExceptionDetails _Details = new LordaliaExceptionDetails();
             // No HTTP status means a transport failure, reported as a 400 with RestSharp's error
             // text or the default message.
             if( Convert.ToInt32( pResponse.StatusCode ) == 0 )
             {
                 //issue with code constuction
-                LordaliaException _E = new LordaliaException();
-                _E.Message = string.IsNullOrEmpty( pResponse.ErrorMessage ) ? _UndefinedErrorText : pResponse.ErrorMessage;
-                _SED = new LordaliaExceptionDetails()
+                LordaliaException _Error = new LordaliaException();
+                _Error.Message = string.IsNullOrEmpty( pResponse.ErrorMessage ) ? _UndefinedErrorText : pResponse.ErrorMessage;
+                _Details = new LordaliaExceptionDetails()
                 {
-                    Exception = _E,
-                    Type = System.Net.HttpStatusCode.BadRequest.ToString(),
-                    Code = 400
+                    Exception = _Error,
+                    Type = HttpStatusCode.BadRequest.ToString(),
+                    Code = (int)HttpStatusCode.BadRequest
                 };
             }
             else if( !pResponse.IsSuccessful() || pResponse.StatusCode != HttpStatusCode.OK )
             {
                 //issue with web api
-                LordaliaException _E = new LordaliaException();
+                LordaliaException _Error = new LordaliaException();
                 //Construct and throw lordalia error
                 try
                 {
@@ -293,7 +287,7 @@ namespace POSPrintingQueue.Communication
                     // keep an empty LordaliaException.
                     if( pResponse.Content.Contains( "Message" ) )
                     {
-                        _E = JsonConvert.DeserializeObject<LordaliaException>( pResponse.Content );
+                        _Error = JsonConvert.DeserializeObject<LordaliaException>( pResponse.Content );
                     }
                 }
                 catch( Exception )
@@ -302,16 +296,16 @@ namespace POSPrintingQueue.Communication
                     // details.
                     throw new Exception( pResponse.Content );
                 }
-                _SED = new LordaliaExceptionDetails()
+                _Details = new LordaliaExceptionDetails()
                 {
-                    Exception = _E,
+                    Exception = _Error,
                     Type = pResponse.StatusCode.ToString(),
                     Code = (int)pResponse.StatusCode
                 };
             }
             // Errors are thrown as JSON text in the message, which is why callers test messages
             // with Contains.
-            throw new Exception( JsonConvert.SerializeObject( _SED ) );
+            throw new Exception( JsonConvert.SerializeObject( _Details ) );
         }
 
         #region Nested Classes
